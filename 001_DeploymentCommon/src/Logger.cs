@@ -67,6 +67,15 @@ namespace DeploymentCommon
 
         public static void LogLineAndPersistentEvent(string category, string logMessage)
         {
+            LogLineAndPersistentEvent(category, logMessage, true);
+        }
+
+        /// <summary>
+        /// With sendAsynchronously false the event is sent, or its failure logged, before this
+        /// returns.
+        /// </summary>
+        public static void LogLineAndPersistentEvent(string category, string logMessage, bool sendAsynchronously)
+        {
             if (sOutputStream != null)
             {
                 // The lock keeps lines written from several threads from mixing together in the
@@ -85,18 +94,28 @@ namespace DeploymentCommon
 
             if (!string.IsNullOrEmpty (category))
             {
-                LogPersistentEvent(category, logMessage);
+                LogPersistentEvent(category, logMessage, sendAsynchronously);
             }
         }
 
         public static void LogPersistentEvent (string category, string persistentMessage)
         {
+            LogPersistentEvent(category, persistentMessage, true);
+        }
+
+        public static void LogPersistentEvent (string category, string persistentMessage, bool sendAsynchronously)
+        {
             string[] categories = { category };
             string[] messages = { persistentMessage };
-            LogPersistentEvents(categories, messages);
+            LogPersistentEvents(categories, messages, sendAsynchronously);
         }
 
         public static void LogPersistentEvents(string[] categories, string[] persistentMessages)
+        {
+            LogPersistentEvents(categories, persistentMessages, true);
+        }
+
+        public static void LogPersistentEvents(string[] categories, string[] persistentMessages, bool sendAsynchronously)
         {
             // Categories and messages are paired by index, so lengths that differ are logged and
             // nothing is sent.
@@ -137,6 +156,12 @@ namespace DeploymentCommon
                 jsonData = JSON.JsonEncode (hashTables);
                 using (var wc = new WebClient())
                 {
+                    if (!sendAsynchronously)
+                    {
+                        // A failure here reaches the catch below, which logs it.
+                        wc.UploadString(new Uri("http://telemetry.example/api/v1/events"), "POST", jsonData);
+                        return;
+                    }
                     wc.UploadStringCompleted += WcOnUploadStringCompleted;
                     // The JSON payload is also passed as the user state, so the completion handler
                     // can log exactly what failed to send.
