@@ -153,12 +153,6 @@ namespace DeploymentCommon
                 long unpackedBytes = 0;
                 while (reader.MoveToNextEntry())
                 {
-                    if (reader.Entry.IsDirectory)
-                    {
-                        Directory.CreateDirectory(Path.Combine(destinationFolder, reader.Entry.Key));
-                        continue;
-                    }
-
                     reader.WriteEntryToDirectory(destinationFolder, options);
                     unpackedBytes += reader.Entry.Size;
                     progress(new ExtractionProgressUpdateEventArgs(totalBytes > 0 ? unpackedBytes * 100 / totalBytes : 100));

@@ -20,6 +20,7 @@ namespace DeploymentCommon
         private static StreamWriter sOutputStream;
         private static string sLogFilePath;
         private static string sApplicationName;
+        private static readonly Uri sTelemetryUri = new Uri("http://telemetry.example/api/v1/events");
 
         public static void SetApplicationName(string applicationName)
         {
@@ -159,13 +160,13 @@ namespace DeploymentCommon
                     if (!sendAsynchronously)
                     {
                         // A failure here reaches the catch below, which logs it.
-                        wc.UploadString(new Uri("http://telemetry.example/api/v1/events"), "POST", jsonData);
+                        wc.UploadString(sTelemetryUri, "POST", jsonData);
                         return;
                     }
                     wc.UploadStringCompleted += WcOnUploadStringCompleted;
                     // The JSON payload is also passed as the user state, so the completion handler
                     // can log exactly what failed to send.
-                    wc.UploadStringAsync(new Uri("http://telemetry.example/api/v1/events"), "POST", jsonData, jsonData);
+                    wc.UploadStringAsync(sTelemetryUri, "POST", jsonData, jsonData);
                 }
             }
             catch (Exception ex)

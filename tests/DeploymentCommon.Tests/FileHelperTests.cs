@@ -1,5 +1,6 @@
 using System.Collections.Generic;
 using System.IO;
+using System.Linq;
 using Xunit;
 
 namespace DeploymentCommon.Tests
@@ -16,8 +17,8 @@ namespace DeploymentCommon.Tests
 
             Assert.Equal("Bundle readme\n", File.ReadAllText(Path.Combine(destination, "readme.txt")));
             Assert.Equal("2bcd3c4de20c918e19fab5c36249c70d", FileHelper.GetMd5Hash(Path.Combine(destination, "data", "values.bin")));
-            Assert.Equal(100L, percents[percents.Count - 1]);
-            Assert.Equal(percents.Count, new SortedSet<long>(percents).Count);
+            Assert.Equal(percents.OrderBy(percent => percent), percents);
+            Assert.Equal(100L, percents.Last());
         }
 
         [Fact]
