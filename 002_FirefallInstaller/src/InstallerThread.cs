@@ -59,7 +59,10 @@ namespace FirefallInstaller
 
         public InstallerThread()
         {
-            EnsureClientIsNotRunning();
+            if (!EnsureClientIsNotRunning())
+            {
+                return;
+            }
 
             if (IsFirefallAlreadyInstalled())
             {
@@ -589,12 +592,12 @@ namespace FirefallInstaller
                 if (vsCheckExcept is Win32Exception && (vsCheckExcept as Win32Exception).NativeErrorCode == 1223)
                 {
                     mErrorMessage = string.Format("You cancelled installation of the Visual C++ 2008 SP1 64-bit redistributable.  This is required for {0} to run.  Exiting installation.", BuildInformation.ProductIdentifierDisplay);
+                    return;
                 }
                 else
                 {
                     mWarningMessage = "An unexpected error occurred while installing the Visual C++ 2008 SP1 64-bit redistributable" + "\n" + vsCheckExcept.Message;
                 }
-                return;
             }
 
 
@@ -988,7 +991,7 @@ namespace FirefallInstaller
                     File.Delete(settingsSubdir);
                 }
 
-                settingsSubdir = Path.Combine(settingsDirectory, "videose5ttings.ini");
+                settingsSubdir = Path.Combine(settingsDirectory, "videosettings.ini");
                 if (File.Exists(settingsSubdir))
                 {
                     File.Delete(settingsSubdir);
@@ -1035,13 +1038,13 @@ namespace FirefallInstaller
             Utils.StartFirefallLauncher(BuildInformation.GetInstallLocation());
         }
 
-        private void EnsureClientIsNotRunning()
+        private bool EnsureClientIsNotRunning()
         {
             if (Utils.MutexExists("FirefallInstaller"))
             {
                 DialogHelper.ShowErrorDialog(string.Format("The {0} Installer is already running.  Exiting this instance.", BuildInformation.ProductIdentifierDisplay));
                 Application.Current.Shutdown(0);
-                return;
+                return false;
             }
             
             mMutex = Utils.CreateNamedMutex("FirefallInstaller");
@@ -1053,14 +1056,16 @@ namespace FirefallInstaller
                 if (!DialogHelper.ShowOkCancelDialog(string.Format("{0} running", BuildInformation.ProductIdentifierDisplay), errorMessage))
                 {
                     Application.Current.Shutdown(0);
-                    return;
+                    return false;
                 }
             }
+
+            return true;
         }
 
         private bool IsFirefallAlreadyInstalled()
         {
-            var nPreviousFirefallRegKey = Microsoft.Win32.Registry.LocalMachine.OpenSubKey(@"Software\Microsoft\Windows\CurrentVersion\Uninstall\{F0AC7E06-D495-4eb1-B400-AB4313DD26A7}\");
+            using var nPreviousFirefallRegKey = Microsoft.Win32.Registry.LocalMachine.OpenSubKey(@"Software\Microsoft\Windows\CurrentVersion\Uninstall\{F0AC7E06-D495-4eb1-B400-AB4313DD26A7}\");
             if (nPreviousFirefallRegKey != null)
             {
                 DialogHelper.ShowErrorDialog("A previous version of Firefall is already installed.  Please uninstall it first.\n\nThis can be done by choosing \"Uninstall a program\" or \"Add/Remove Programs\" in the Control Panel.  Find Firefall in the list of applications and choose to uninstall.");

@@ -152,6 +152,22 @@ namespace FirefallInstaller
                     if (!installerThread.InstallDirectory.ToLowerInvariant().Replace(" ", "_").EndsWith(BuildInformation.ProductIdentifierDisplay.Replace(" ", "_").ToLowerInvariant()))
                         installerThread.InstallDirectory = System.IO.Path.Combine(installerThread.InstallDirectory, BuildInformation.ProductIdentifierDisplay.Replace(" ", "_"));
 
+                    // An existing install folder is deleted recursively before installing, so
+                    // settings kept inside it would be lost.
+                    if (FileHelper.IsSameOrSubfolder(installerThread.InstallDirectory, installerThread.SettingsDirectory))
+                    {
+                        DialogHelper.ShowErrorDialog("The settings directory cannot be the same as or inside of your install directory.  Please choose another location.");
+                        return;
+                    }
+
+                    // GetPathRoot("C:\\") returns "C:\\", so a bare drive root is rejected.
+                    // "C:\\Settings" has root "C:\\" and is accepted.
+                    if (System.IO.Path.GetPathRoot(installerThread.SettingsDirectory).Equals(installerThread.SettingsDirectory, StringComparison.InvariantCultureIgnoreCase))
+                    {
+                        DialogHelper.ShowErrorDialog(string.Format("The settings directory cannot be set to the root of a file system ({0}).  Please create a unique subdirectory to contain these settings.", installerThread.SettingsDirectory));
+                        return;
+                    }
+
                     // A folder that exists but is empty falls to the verify prompt. A non-empty
                     // folder asks for confirmation even in silent mode.
                     if (System.IO.Directory.Exists(installerThread.InstallDirectory) && System.IO.Directory.GetFileSystemEntries(installerThread.InstallDirectory).Length > 0)
@@ -176,22 +192,6 @@ namespace FirefallInstaller
                     }
                     else if (!(DataContext as InstallerThread).PreferSilentInstall && !DialogHelper.ShowYesNoDialog("Verify Install Directory", string.Format("Do you want to install {0} to:\n\n{1}?", BuildInformation.ProductIdentifierDisplay, installerThread.InstallDirectory)))
                     {
-                        return;
-                    }
-
-                    // An existing install folder is deleted recursively before installing, so
-                    // settings kept inside it would be lost.
-                    if (FileHelper.IsSameOrSubfolder(installerThread.InstallDirectory, installerThread.SettingsDirectory))
-                    {
-                        DialogHelper.ShowErrorDialog("The settings directory cannot be the same as or inside of your install directory.  Please choose another location.");
-                        return;
-                    }
-
-                    // GetPathRoot("C:\\") returns "C:\\", so a bare drive root is rejected.
-                    // "C:\\Settings" has root "C:\\" and is accepted.
-                    if (System.IO.Path.GetPathRoot(installerThread.SettingsDirectory).Equals(installerThread.SettingsDirectory, StringComparison.InvariantCultureIgnoreCase))
-                    {
-                        DialogHelper.ShowErrorDialog(string.Format("The settings directory cannot be set to the root of a file system ({0}).  Please create a unique subdirectory to contain these settings.", installerThread.SettingsDirectory));
                         return;
                     }
 
@@ -394,11 +394,19 @@ namespace FirefallInstaller
                             {
                                 refreshButton.IsEnabled = false;
                                 string response = string.Empty;
-                                ManualResetEvent doneEvent = new ManualResetEvent(false);
+                                using ManualResetEvent doneEvent = new ManualResetEvent(false);
                                 ThreadPool.QueueUserWorkItem((o => {
-                                    // Only the host part of InstallerUrl is traced.
-                                    Uri url = new Uri(BuildInformation.Instance.InstallerUrl);
-                                    response = Utils.Traceroute(url.Host);
+                                    try
+                                    {
+                                        // Only the host part of InstallerUrl is traced.
+                                        Uri url = new Uri(BuildInformation.Instance.InstallerUrl);
+                                        response = Utils.Traceroute(url.Host);
+                                    }
+                                    catch (Exception ex)
+                                    {
+                                        // Without the build information there is no host to trace.
+                                        response = string.Format("Traceroute failed: {0}", ex.Message);
+                                    }
                                     doneEvent.Set();
                                 }));
                                 // This blocks the UI thread until the traceroute finishes, so both
