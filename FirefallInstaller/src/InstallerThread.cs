@@ -671,15 +671,15 @@ namespace FirefallInstaller
                         BuildInformation.SetXiphCodecsInstalled();
                     }
                 }
-                catch (Exception msiExcept)
+                catch (Exception xiphCodecsExcept)
                 {
-                    if (msiExcept is Win32Exception && (msiExcept as Win32Exception).NativeErrorCode == 1223)
+                    if (xiphCodecsExcept is Win32Exception && (xiphCodecsExcept as Win32Exception).NativeErrorCode == 1223)
                     {
                         mErrorMessage = string.Format("You cancelled installation of the Xiph video codecs.  This is required for {0} to run.  Exiting installation.", BuildInformation.ProductIdentifierDisplay);
                     }
                     else
                     {
-                        mErrorMessage = "An unexpected error occurred while installing the Xiph video codecs" + "\n" + msiExcept.Message;
+                        mErrorMessage = "An unexpected error occurred while installing the Xiph video codecs" + "\n" + xiphCodecsExcept.Message;
                     }
                     return;
                 }
@@ -700,9 +700,9 @@ namespace FirefallInstaller
                 {
                     if (ni.OperationalStatus == OperationalStatus.Up)
                     {
-                        IPInterfaceProperties ipip = ni.GetIPProperties();
+                        IPInterfaceProperties ipProperties = ni.GetIPProperties();
 
-                        foreach (System.Net.IPAddress dnsAddr in ipip.DnsAddresses)
+                        foreach (System.Net.IPAddress dnsAddr in ipProperties.DnsAddresses)
                         {
                             string dnsIpString = dnsAddr.ToString();
 
@@ -1065,8 +1065,8 @@ namespace FirefallInstaller
 
         private bool IsFirefallAlreadyInstalled()
         {
-            using var nPreviousFirefallRegKey = Microsoft.Win32.Registry.LocalMachine.OpenSubKey(@"Software\Microsoft\Windows\CurrentVersion\Uninstall\{F0AC7E06-D495-4eb1-B400-AB4313DD26A7}\");
-            if (nPreviousFirefallRegKey != null)
+            using var previousFirefallRegKey = Microsoft.Win32.Registry.LocalMachine.OpenSubKey(@"Software\Microsoft\Windows\CurrentVersion\Uninstall\{F0AC7E06-D495-4eb1-B400-AB4313DD26A7}\");
+            if (previousFirefallRegKey != null)
             {
                 DialogHelper.ShowErrorDialog("A previous version of Firefall is already installed.  Please uninstall it first.\n\nThis can be done by choosing \"Uninstall a program\" or \"Add/Remove Programs\" in the Control Panel.  Find Firefall in the list of applications and choose to uninstall.");
                 return true;

@@ -134,7 +134,7 @@ namespace FirefallInstaller
             if (DataContext is InstallerThread)
             {
                 Logger.LogLine("Starting install...");
-                InstallerThread installerThread = (DataContext as InstallerThread);
+                InstallerThread installerThread = DataContext as InstallerThread;
                 // Uninstall only asks for confirmation. The directory checks and deletes below
                 // apply only to an install.
                 if (installerThread.IsUninstalling)
@@ -190,7 +190,7 @@ namespace FirefallInstaller
                         Logger.LogLine("Removing previously existing directory " + installerThread.InstallDirectory);
                         System.IO.Directory.Delete(installerThread.InstallDirectory, true);                        
                     }
-                    else if (!(DataContext as InstallerThread).PreferSilentInstall && !DialogHelper.ShowYesNoDialog("Verify Install Directory", string.Format("Do you want to install {0} to:\n\n{1}?", BuildInformation.ProductIdentifierDisplay, installerThread.InstallDirectory)))
+                    else if (!installerThread.PreferSilentInstall && !DialogHelper.ShowYesNoDialog("Verify Install Directory", string.Format("Do you want to install {0} to:\n\n{1}?", BuildInformation.ProductIdentifierDisplay, installerThread.InstallDirectory)))
                     {
                         return;
                     }
@@ -387,7 +387,7 @@ namespace FirefallInstaller
 
                         TextBox textBox = new TextBox { Text = "Please Wait..." };
                         Button refreshButton = new Button { Content = "Refresh" };
-                        refreshButton.Click += (u, n) => {
+                        refreshButton.Click += (clickSender, clickArgs) => {
                             // The wait cursor is set before the UI thread blocks below.
                             Cursor = Cursors.Wait;
                             try
@@ -460,8 +460,8 @@ namespace FirefallInstaller
             uint ret = 0x0;
             hexStr = hexStr.ToUpper();
 
-            foreach (char cc in hexStr)
-                ret = (ret << 4) | (uint)((cc >= 'A') ? cc - 'A' + 10 : cc - '0');
+            foreach (char hexDigit in hexStr)
+                ret = (ret << 4) | (uint)((hexDigit >= 'A') ? hexDigit - 'A' + 10 : hexDigit - '0');
 
             return ret;
         }
